@@ -18,7 +18,8 @@ internal static class Program
     private static string UninstallExe => Path.Combine(InstallDir, "卸载裁判监控.exe");
     private static string StartMenuDir => Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "Microsoft", "Windows", "Start Menu", "Programs", "galroria");
     private static string DesktopDir => Environment.GetFolderPath(Environment.SpecialFolder.DesktopDirectory);
-    private static readonly string[] ManifestUrls =
+    // 设置：环境变量 JUDGE_MANIFEST_URL 给出时，以它代替下面两个镜像地址。
+    private static readonly string[] ManifestUrls = Environment.GetEnvironmentVariable("JUDGE_MANIFEST_URL") is { Length: > 0 } url ? [url] :
     [
         "https://live.example/apks/judge-update.json",
         "https://apk.example/apks/judge-update.json",
@@ -133,19 +134,6 @@ internal static class Program
             // 正在运行的 exe 无法删除 -> 先删文件，再起一次性清理
             foreach (var f in Directory.GetFiles(InstallDir)) { try { File.Delete(f); } catch { } }
             try { Directory.Delete(InstallDir, true); } catch { }
-            if (Directory.Exists(InstallDir))
-            {
-                // 兜底：让 cmd 等本进程结束后再删目录（卸载器自身的 exe 被占用先删不掉）
-                try
-                {
-                    var psi = new ProcessStartInfo("cmd.exe")
-                    {
-                        Arguments = "/c ping 127.0.0.1 -n 3 >nul & rmdir /s /q \"" + InstallDir + "\"",
-                        UseShellExecute = true, CreateNoWindow = true, WindowStyle = ProcessWindowStyle.Hidden
-                    }; Process.Start(psi);
-                }
-                catch { }
-            }
             Line("✅ 已卸载。");
         }
         catch (Exception e)
@@ -155,6 +143,20 @@ internal static class Program
             return 1;
         }
         if (!silent) { Line("按任意键退出…"); Console.ReadKey(true); }
+        if (Directory.Exists(InstallDir))
+        {
+            // 兜底：让 cmd 等本进程结束后再删目录（卸载器自身的 exe 被占用先删不掉）
+            // 放在最后的按键之后：cmd 只等约 2 秒，须在本进程快要退出时才起
+            try
+            {
+                var psi = new ProcessStartInfo("cmd.exe")
+                {
+                    Arguments = "/c ping 127.0.0.1 -n 3 >nul & rmdir /s /q \"" + InstallDir + "\"",
+                    UseShellExecute = true, CreateNoWindow = true, WindowStyle = ProcessWindowStyle.Hidden
+                }; Process.Start(psi);
+            }
+            catch { }
+        }
         return 0;
     }
 
