@@ -77,7 +77,7 @@ public sealed class WineHost : IDisposable
             var at = -1;
             Assert.True(SpinWait.SpinUntil(() => { lock (output) at = output.ToString().IndexOf(prompt, from); return at >= 0; }, 60000), "未见提示：" + prompt + "\n" + output);
             from = at + prompt.Length;
-            Thread.Sleep(3000);   // 像人一样，看到提示过一会儿才按键
+            Thread.Sleep(3000);   // 像人一样过一会儿才按键；须长于卸载时 cmd 兜底清理的约 2 秒等待，J9 才能查出清理起得太早
             p.StandardInput.Write(key);
             p.StandardInput.Flush();
         }
