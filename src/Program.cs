@@ -45,7 +45,7 @@ internal static class Program
         Line("已安装版本：" + (current.Length > 0 ? "v" + current : "（未安装）"));
 
         var info = await FetchManifestAsync();
-        var src = (string?)null;
+        string? src = null;
         if (info == null)
         {
             src = FindLocalAppExe();
@@ -123,7 +123,7 @@ internal static class Program
             if (!silent) { Line("按任意键退出…"); Console.ReadKey(true); }
             return 0;
         }
-        if (!silent) { Line($"将卸载 {AppName}（安装目录：{InstallDir}）"); Line("⚠ 配置文件 appsettings.json 会一起删除。输入 y 回车确认："); var k = Console.ReadKey(true); if (k.Key != ConsoleKey.Y) { Line("已取消。"); Line("按任意键退出…"); Console.ReadKey(true); return 0; } }
+        if (!silent) { Line($"将卸载 {AppName}（安装目录：{InstallDir}）"); Line("⚠ 配置文件 appsettings.json 会一起删除。输入 y 回车确认："); if (Console.ReadKey(true).Key != ConsoleKey.Y) { Line("已取消。"); Line("按任意键退出…"); Console.ReadKey(true); return 0; } }
         try
         {
             Shortcuts.Delete(Path.Combine(DesktopDir, "裁判监控.lnk"));
@@ -214,8 +214,7 @@ internal static class Program
     {
         try
         {
-            var self = Environment.ProcessPath;
-            var dir = Path.GetDirectoryName(self) ?? AppContext.BaseDirectory;
+            var dir = Path.GetDirectoryName(Environment.ProcessPath) ?? AppContext.BaseDirectory;
             var exe = Path.Combine(dir, AppName + ".exe");
             return File.Exists(exe) ? exe : null;
         }
@@ -226,7 +225,7 @@ internal static class Program
     {
         var procs = Process.GetProcessesByName(AppName);
         if (procs.Length == 0) return true;
-        if (!silent) { Line("⚠ 检测到 " + AppName + " 正在运行，需要关闭后才能替换文件。输入 y 回车自动关闭并继续："); var k = Console.ReadKey(true); if (k.Key != ConsoleKey.Y) return false; }
+        if (!silent) { Line("⚠ 检测到 " + AppName + " 正在运行，需要关闭后才能替换文件。输入 y 回车自动关闭并继续："); if (Console.ReadKey(true).Key != ConsoleKey.Y) return false; }
         foreach (var p in procs) { try { p.CloseMainWindow(); if (!p.WaitForExit(8000)) p.Kill(); } catch { } }
         await Task.Delay(1200);
         return true;
@@ -248,8 +247,7 @@ internal static class Program
             {
                 using var resp = await Http.GetAsync(u + "?t=" + DateTimeOffset.UtcNow.ToUnixTimeSeconds());
                 if (!resp.IsSuccessStatusCode) continue;
-                var txt = await resp.Content.ReadAsStringAsync();
-                using var doc = JsonDocument.Parse(txt);
+                using var doc = JsonDocument.Parse(await resp.Content.ReadAsStringAsync());
                 var root = doc.RootElement;
                 var m = new ManifestInfo
                 {

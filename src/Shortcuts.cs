@@ -42,7 +42,7 @@ internal static class Shortcuts
         Set("IconLocation", target + ",0", link, linkType);
         // Null or empty arguments leave the property unset.
         if (!string.IsNullOrEmpty(arguments))
-            Set("Arguments", arguments!, link, linkType);
+            Set("Arguments", arguments, link, linkType);
         // All properties set above are written only by this call.
         linkType.InvokeMember("Save", System.Reflection.BindingFlags.InvokeMethod, null, link, null);
     }
