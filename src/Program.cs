@@ -26,12 +26,12 @@ internal static class Program
     ];
     private static readonly HttpClient Http = new() { Timeout = TimeSpan.FromSeconds(30) };
 
-    private static int Main(string[] a)
+    private static int Main(string[] args)
     {
         try { Console.OutputEncoding = Encoding.UTF8; } catch { }
-        var silent = a.Any(x => x.Equals("--silent", StringComparison.OrdinalIgnoreCase));
-        var uninstallOnly = a.Any(x => x.Equals("--uninstall", StringComparison.OrdinalIgnoreCase));
-        var force = a.Any(x => x.Equals("--force", StringComparison.OrdinalIgnoreCase));
+        var silent = args.Any(x => x.Equals("--silent", StringComparison.OrdinalIgnoreCase));
+        var uninstallOnly = args.Any(x => x.Equals("--uninstall", StringComparison.OrdinalIgnoreCase));
+        var force = args.Any(x => x.Equals("--force", StringComparison.OrdinalIgnoreCase));
         Console.Title = "裁判监控 安装程序";
         Line("════ galroria · 裁判监控 安装程序 ════");
         return uninstallOnly ? DoUninstall(silent) : DoInstall(silent, force).GetAwaiter().GetResult();
@@ -182,9 +182,9 @@ internal static class Program
             Reg.SetString(k, "Publisher", Publisher);
             Reg.SetString(k, "InstallLocation", InstallDir);
             Reg.SetString(k, "DisplayIcon", AppExe);
-            string us = "\"" + UninstallExe + "\" --uninstall";
-            Reg.SetString(k, "UninstallString", us);
-            Reg.SetString(k, "QuietUninstallString", us + " --silent");
+            string uninstallString = "\"" + UninstallExe + "\" --uninstall";
+            Reg.SetString(k, "UninstallString", uninstallString);
+            Reg.SetString(k, "QuietUninstallString", uninstallString + " --silent");
             Reg.SetString(k, "NoModify", "1");
             Reg.SetString(k, "NoRepair", "1");
             Reg.SetString(k, "HelpLink", HomeUrl);
@@ -290,8 +290,8 @@ internal static class Program
         if (!string.IsNullOrWhiteSpace(info.Md5))
         {
             var bytes = File.ReadAllBytes(dest + ".part");
-            var got5 = Convert.ToHexString(MD5.HashData(bytes)).ToLowerInvariant();
-            if (!string.Equals(got5, info.Md5.Trim(), StringComparison.OrdinalIgnoreCase)) throw new IOException("MD5 校验失败（" + got5 + "）");
+            var gotMd5 = Convert.ToHexString(MD5.HashData(bytes)).ToLowerInvariant();
+            if (!string.Equals(gotMd5, info.Md5.Trim(), StringComparison.OrdinalIgnoreCase)) throw new IOException("MD5 校验失败（" + gotMd5 + "）");
             Line("   MD5 校验通过");
         }
         if (File.Exists(dest)) File.Delete(dest);
