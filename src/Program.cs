@@ -304,7 +304,6 @@ internal static class Program
         public string Url { get; set; } = "";
         public string Md5 { get; set; } = "";
         public long Size { get; set; }
-        private string _note = "";
-        public string Note { set => _note = value; }
+        public string Note { get; set; } = "";
     }
 }
