@@ -44,8 +44,7 @@ internal static class Reg
         try
         {
             uint type = expand ? 2u /*REG_EXPAND_SZ*/ : 1u /*REG_SZ*/;
-            // Byte size of the UTF-16 text plus its terminating null, e.g. "abc" gives (3+1)*2 =
-            // 8.
+            // Byte size of the UTF-16 text plus its terminating null, e.g. "abc" gives (3+1)*2 = 8.
             int cbData = (value.Length + 1) * sizeof(char);
             int rc2 = RegSetValueEx(h, name, 0, type, value, cbData);
             if (rc2 != 0) throw new IOException($"写注册表失败：{name} (rc={rc2})");
