@@ -7,8 +7,9 @@ using System.Security.Cryptography;
 using System.Text;
 
 var (build, version, port) = (Path.GetFullPath(args[0]), args[1], int.Parse(args[2]));
-var md5 = Convert.ToHexString(MD5.HashData(File.ReadAllBytes(build))).ToLowerInvariant();
-var size = new FileInfo(build).Length;
+var published = File.ReadAllBytes(build);
+var md5 = Convert.ToHexString(MD5.HashData(published)).ToLowerInvariant();
+var size = published.Length;
 var buildPath = "/apks/judge-" + version + ".exe";
 var manifest = Encoding.UTF8.GetBytes(
     $"{{\"version\":\"{version}\",\"url\":\"http://127.0.0.1:{port}{buildPath}\",\"md5\":\"{md5}\",\"size\":{size},\"note\":\"stand-in\"}}");
